@@ -15,8 +15,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
-internal static class BuildInfo { internal const string Version = "1.7.7"; internal const string PayloadHash = "AFEEAEA001828B72D77966843CE4BFFA4D90574C6A79BAD2309C69D22E52F825"; }
-
 internal static class Launcher {
     private const string PipeVariable = "STACJAGUARD_SINGLE_EXE_PIPE";
     private static volatile bool stopping;
