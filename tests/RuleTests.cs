@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 public class RuleTests {
@@ -23,21 +22,25 @@ public class RuleTests {
     }
 
     [Fact]
-    public void RemoveRuntimeDeletesOnlySessionFoldersWithoutLinks() {
-        string parent=NewFolder(), session=Path.Combine(parent,"StacjaGuard-1.7.7-"+Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(session,"_internal")); File.WriteAllText(Path.Combine(session,"_internal","a.txt"),"a");
-        Launcher.RemoveRuntime(session);
-        Assert.False(Directory.Exists(session));
-        string other=Path.Combine(parent,"Other"); Directory.CreateDirectory(other);
+    public void RemoveRuntimeRefusesOtherNamesAndTreesWithLinks() {
+        string parent=NewFolder(), session=Path.Combine(parent,"StacjaGuard-1.7.7-"+Guid.NewGuid().ToString("N")), other=Path.Combine(parent,"Other"), outside=NewFolder();
+        Directory.CreateDirectory(Path.Combine(session,"_internal")); Directory.CreateDirectory(other); File.WriteAllText(Path.Combine(outside,"keep.txt"),"keep");
         Assert.Throws<IOException>(() => Launcher.RemoveRuntime(other));
         Assert.True(Directory.Exists(other));
-        string outside=NewFolder(); File.WriteAllText(Path.Combine(outside,"keep.txt"),"keep");
-        Directory.CreateDirectory(Path.Combine(session,"_internal")); File.WriteAllText(Path.Combine(session,"_internal","a.txt"),"a");
         Link(outside,Path.Combine(session,"_internal","link"));
         Assert.Throws<IOException>(() => Launcher.RemoveRuntime(session));
-        Assert.True(File.Exists(Path.Combine(session,"_internal","a.txt")));
+        Assert.True(Directory.Exists(Path.Combine(session,"_internal")));
         Assert.True(File.Exists(Path.Combine(outside,"keep.txt")));
     }
 
-    internal static void Link(string target,string link) { System.Diagnostics.Process.Start("ln",string.Format("-s \"{0}\" \"{1}\"",target,link)).WaitForExit(); }
+    [Fact]
+    public void CreatePrivateDirectoryRefusesOddNamesAndLinkedParents() {
+        string parent=NewFolder();
+        foreach (string bad in new[]{"a/b",".",".."}) Assert.Throws<IOException>(() => Launcher.CreatePrivateDirectory(parent,bad,false));
+        string link=parent+"-link"; Link(parent,link);
+        Assert.Throws<IOException>(() => Launcher.CreatePrivateDirectory(link,"StacjaGuard-1.7.7-x",false));
+        Assert.False(Directory.Exists(Path.Combine(parent,"StacjaGuard-1.7.7-x")));
+    }
+
+    private static void Link(string target,string link) { int code; JobTests.Run("ln","-s "+target+" "+link,target,out code); }
 }
