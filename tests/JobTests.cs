@@ -63,7 +63,7 @@ public class JobTests : IDisposable {
     public void ChangedPayloadIsRefused() {
         byte[] exe=File.ReadAllBytes(Path.Combine(Built,"SingleExeLauncher.exe")), head=new byte[64];
         using (Stream zip=typeof(Launcher).Assembly.GetManifestResourceStream("StacjaGuard.payload.zip")) zip.Read(head,0,head.Length);
-        int at=Enumerable.Range(0,exe.Length-head.Length).First(i => exe.Skip(i).Take(head.Length).SequenceEqual(head));
+        int at=Enumerable.Range(0,exe.Length-head.Length).First(i => Enumerable.Range(0,head.Length).All(j => exe[i+j]==head[j]));
         exe[at+40]^=1; string bad=Path.Combine(dir,"SingleExeLauncher.exe"); File.WriteAllBytes(bad,exe);
         File.Copy(Path.Combine(Built,"SingleExeLauncher.exe.config"),bad+".config"); File.Copy(Path.Combine(Built,"libwinapi.so"),Path.Combine(dir,"libwinapi.so"));
         int code; Run("mono",bad+" --startup-self-test "+Path.Combine(dir,"self.txt"),dir,out code);
