@@ -57,6 +57,10 @@ public class JobTests : IDisposable {
         int code; Launch("--extract-portable "+target,out code);
         Assert.Equal(0,code);
         foreach (string f in new[]{"StacjaGuard.exe","_internal/python312.dll","_internal/Qt6Core.dll","_internal/PySide6/QtWidgets.pyd"}) Assert.True(File.Exists(Path.Combine(target,f)),f);
+        // A new folder directly under the root lands there, not under the current folder.
+        string top=Path.Combine(Path.GetPathRoot(dir),"portable-"+Guid.NewGuid().ToString("N").Substring(0,8));
+        try { Launch("--extract-portable "+top,out code); Assert.Equal(0,code); Assert.True(File.Exists(Path.Combine(top,"StacjaGuard.exe"))); }
+        finally { if (Directory.Exists(top)) Directory.Delete(top,true); }
     }
 
     [Fact]
