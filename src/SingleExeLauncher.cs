@@ -34,9 +34,9 @@ internal static class Launcher {
         for (DirectoryInfo d=new DirectoryInfo(Path.GetFullPath(path)); d!=null; d=d.Parent) if (d.Exists && (d.Attributes & FileAttributes.ReparsePoint)!=0) throw new IOException("Folder zawiera dowiązanie/reparse point: "+d.FullName);
     }
     internal static string CreatePrivateDirectory(string parent,string name,bool admin) {
-        parent=Path.GetFullPath(parent); NoReparseAncestors(parent); if (!Directory.Exists(parent) || Path.GetFileName(name)!=name || name=="." || name=="..") throw new IOException("Nieprawidłowy katalog roboczy.");
+        parent=Path.GetFullPath(parent).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar; NoReparseAncestors(parent); if (!Directory.Exists(parent) || Path.GetFileName(name)!=name || name=="." || name=="..") throw new IOException("Nieprawidłowy katalog roboczy.");
         // The separator is part of the prefix, so a sibling like "Temp2" does not pass for "Temp".
-        string path=Path.GetFullPath(Path.Combine(parent,name)); if (!path.StartsWith(parent.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new IOException("Katalog poza dozwoloną lokalizacją.");
+        string path=Path.GetFullPath(Path.Combine(parent,name)); if (!path.StartsWith(parent,StringComparison.OrdinalIgnoreCase)) throw new IOException("Katalog poza dozwoloną lokalizacją.");
         string owner; using (WindowsIdentity id=WindowsIdentity.GetCurrent()) owner=id.User.Value;
         // SY is SYSTEM and BA is Administrators. The admin folder is owned by Administrators. The
         // user folder is owned by the current user, who also gets full access. "P" blocks rules
