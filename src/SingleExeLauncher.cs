@@ -52,7 +52,7 @@ internal static class Launcher {
         // unelevated user can write to.
         string parent; if (admin) { StringBuilder b=new StringBuilder(32768); uint n=GetWindowsDirectory(b,(uint)b.Capacity); if (n==0 || n>=b.Capacity) throw new IOException("Nie odczytano katalogu Windows."); parent=Path.Combine(b.ToString(),"Temp"); }
         else parent=Path.GetTempPath();
-        return CreatePrivateDirectory(parent,"StacjaGuard-1.7.7-"+Guid.NewGuid().ToString("N"),admin);
+        return CreatePrivateDirectory(parent,"StacjaGuard-"+BuildInfo.Version+"-"+Guid.NewGuid().ToString("N"),admin);
     }
     internal static string EntryDestination(string root,string entry) {
         // 12 is the length of "StacjaGuard/". Every entry must start with this prefix, and the
@@ -98,7 +98,7 @@ internal static class Launcher {
     internal static void RemoveRuntime(string root) {
         // Only folders named for this version are deleted. The whole tree is checked for links
         // before the recursive delete.
-        string full=Path.GetFullPath(root); if (!Path.GetFileName(full).StartsWith("StacjaGuard-1.7.7-",StringComparison.Ordinal)) throw new IOException("Odmowa usunięcia katalogu innego niż bieżąca sesja."); NoReparseAncestors(full); CheckTree(full,full+Path.DirectorySeparatorChar);
+        string full=Path.GetFullPath(root); if (!Path.GetFileName(full).StartsWith("StacjaGuard-"+BuildInfo.Version+"-",StringComparison.Ordinal)) throw new IOException("Odmowa usunięcia katalogu innego niż bieżąca sesja."); NoReparseAncestors(full); CheckTree(full,full+Path.DirectorySeparatorChar);
         Directory.Delete(full,true);
     }
     private static void CheckTree(string directory,string prefix) {
