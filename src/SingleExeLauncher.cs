@@ -160,8 +160,7 @@ internal static class Launcher {
             if (args.Length==2 && args[0]=="--extract-portable") {
                 string target=Path.GetFullPath(args[1]).TrimEnd(Path.DirectorySeparatorChar);
                 // The target folder is created here. CreateDirectory fails if it already exists.
-                string staged=CreatePrivateDirectory(Path.GetDirectoryName(target),Path.GetFileName(target),admin);
-                Extract(staged,admin); return 0;
+                Extract(CreatePrivateDirectory(Path.GetDirectoryName(target),Path.GetFileName(target),admin),admin); return 0;
             }
             string arguments="";
             if (args.Length==1 && args[0]=="--audit-tab") arguments="--audit-tab";
